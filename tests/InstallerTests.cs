@@ -221,9 +221,9 @@ namespace Tests
             {
                 var shown = new List<string>();
                 Action<Form> answer = form => { shown.Add(Ui.Field<string>(form, "msgbox_text")); form.Close(); };
-                var args = new List<string> { "--silent" };
+                // A repeated switch keeps its last value, so name and value override the defaults.
+                var args = new List<string> { "--silent", "--install-dir", product.InstallDirectory };
                 if (value != null) args.AddRange(new[] { name, value });
-                args.AddRange(new[] { "--install-dir", product.InstallDirectory }.Where(arg => !args.Contains("--install-dir")));
 
                 Assert.Equal(1, product.Main(answer, args.ToArray()));
                 Assert.Equal(new[] { message }, shown);
