@@ -87,19 +87,22 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void SilentInstallReusesAServiceRegisteredWithAQuotedImagePath()
+        [Theory]
+        [InlineData("registered service")]
+        [InlineData("Installed App")]
+        public void SilentInstallReusesAServiceRegisteredWithAQuotedImagePath(string serviceFolder)
         {
             using (var product = new Product("perMachine"))
             {
-                string folder = Path.Combine(product.Folder, "registered service");
+                // "Installed App" is the install folder itself, where the service files already are.
+                string folder = Path.Combine(product.Folder, serviceFolder);
                 using (RegistryKey service = Registry.LocalMachine.CreateSubKey(product.ServiceKey))
                 {
                     service.SetValue("ImagePath", "\"" + Path.Combine(folder, "Service.exe") + "\" run");
                     service.Flush();
                 }
                 Assert.Equal(0, product.Silent());
-                Assert.True(File.Exists(Path.Combine(folder, "Service.exe")));
+                Assert.Equal(new FileInfo(Path.Combine(product.InstallDirectory, "App.exe")).Length, new FileInfo(Path.Combine(folder, "Service.exe")).Length);
                 Assert.False(File.Exists(Path.Combine(product.Folder, "ran.txt")));
             }
         }
@@ -211,22 +214,34 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("Missing setup argument --payload.", "--payload", "")]
-        [InlineData("The installation scope is invalid.", "--scope", "everyone")]
-        [InlineData("The package contains an unsafe path.", "../x", null)]
-        [InlineData("The installation directory is unsafe.", "--install-dir", "/tmp/a")]
-        public void SilentFailureShowsTheMessageAndExitsOne(string message, string name, string value)
+        [InlineData("Missing setup argument --payload.", "--payload", "", true)]
+        [InlineData("The installation scope is invalid.", "--scope", "everyone", true)]
+        [InlineData("The package contains an unsafe path.", "../x", null, true)]
+        [InlineData("The installation directory is unsafe.", "--install-dir", "/tmp/a", true)]
+        [InlineData("Missing setup argument --payload.", "--payload", "", false)]
+        public void FailureExitsOneWithItsMessageOnStandardErrorWhenSilentElseInABox(string message, string name, string value, bool silent)
         {
             using (var product = new Product(extraEntries: value == null ? new[] { name } : new string[0]))
             {
                 var shown = new List<string>();
                 Action<Form> answer = form => { shown.Add(Ui.Field<string>(form, "msgbox_text")); form.Close(); };
                 // A repeated switch keeps its last value, so name and value override the defaults.
-                var args = new List<string> { "--silent", "--install-dir", product.InstallDirectory };
+                var args = new List<string> { "--install-dir", product.InstallDirectory };
+                if (silent) args.Add("--silent");
                 if (value != null) args.AddRange(new[] { name, value });
-
-                Assert.Equal(1, product.Main(answer, args.ToArray()));
-                Assert.Equal(new[] { message }, shown);
+                var error = new StringWriter();
+                TextWriter standardError = Console.Error;
+                Console.SetError(error);
+                try
+                {
+                    Assert.Equal(1, product.Main(answer, args.ToArray()));
+                }
+                finally
+                {
+                    Console.SetError(standardError);
+                }
+                Assert.Equal(silent ? new string[0] : new[] { message }, shown);
+                Assert.Equal(silent ? message + Environment.NewLine : "", error.ToString());
                 Assert.Null(Registry.CurrentUser.OpenSubKey(product.UninstallKey));
             }
         }

@@ -14,7 +14,7 @@ namespace Eltavik.InstallerHost
 {
     /// <summary>
     /// Entry point: runs the requested operation silently or through the wizard. A silent run
-    /// returns 0 on success, and any failure returns 1.
+    /// returns 0 on success, and any failure returns 1 with its message on standard error.
     /// </summary>
     internal static class Program
     {
@@ -87,8 +87,16 @@ namespace Eltavik.InstallerHost
             }
             catch (Exception exception)
             {
-                // Every failure, silent runs included, is shown in a message box.
-                MessageBox.Show(exception.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                // A silent run must not wait for a click, so it writes the message to standard
+                // error. Every other failure is shown in a message box.
+                if (Arguments.Parse(args).ContainsKey("silent"))
+                {
+                    Console.Error.WriteLine(exception.Message);
+                }
+                else
+                {
+                    MessageBox.Show(exception.Message, "Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
                 return 1;
             }
         }
@@ -282,6 +290,20 @@ namespace Eltavik.InstallerHost
             EnsureSafeInstallPath(installDirectory);
             // The running application is closed first so its files can be overwritten.
             StopApplication(request.Config.executable, installDirectory);
+            // So is a registered service, which may run from the install folder. ConfigureService
+            // stops it again after a service installer has run.
+            if (IsMachine(request.Scope) && !string.IsNullOrWhiteSpace(request.Config.serviceName) && !string.IsNullOrWhiteSpace(request.Config.serviceExecutable))
+            {
+                using (RegistryKey installed = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + request.Config.serviceName))
+                using (var controller = new ServiceController(request.Config.serviceName))
+                {
+                    if (installed != null && controller.Status != ServiceControllerStatus.Stopped && controller.CanStop)
+                    {
+                        controller.Stop();
+                        controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    }
+                }
+            }
             Directory.CreateDirectory(installDirectory);
 
             using (ZipArchive archive = ZipFile.OpenRead(request.PayloadPath))
@@ -399,9 +421,29 @@ namespace Eltavik.InstallerHost
             }
             if (Directory.Exists(installDirectory))
             {
-                // Recursive delete. EnsureSafeInstallPath above is what keeps this away from a
-                // drive root or a very short path.
-                Directory.Delete(installDirectory, true);
+                string uninstaller = Path.GetFullPath(Path.Combine(installDirectory, "Uninstall.exe"));
+                if (!string.Equals(Path.GetFullPath(request.SourceSetupPath), uninstaller, StringComparison.OrdinalIgnoreCase))
+                {
+                    // Recursive delete. EnsureSafeInstallPath above is what keeps this away from a
+                    // drive root or a very short path.
+                    Directory.Delete(installDirectory, true);
+                }
+                else
+                {
+                    // Setup runs as the installed Uninstall.exe, which can't be deleted while it
+                    // runs, so that file alone is left in the folder.
+                    foreach (string directory in Directory.GetDirectories(installDirectory))
+                    {
+                        Directory.Delete(directory, true);
+                    }
+                    foreach (string file in Directory.GetFiles(installDirectory))
+                    {
+                        if (!string.Equals(Path.GetFullPath(file), uninstaller, StringComparison.OrdinalIgnoreCase))
+                        {
+                            File.Delete(file);
+                        }
+                    }
+                }
             }
             DeleteUninstallRegistration(request.Config, request.Scope);
             if (progress != null)
@@ -581,8 +623,8 @@ namespace Eltavik.InstallerHost
                 try
                 {
                     // Only processes started from inside the install folder are closed. Same-named
-                    // programs elsewhere are left running.
-                    if (process.MainModule.FileName.StartsWith(Path.GetFullPath(installDirectory), StringComparison.OrdinalIgnoreCase))
+                    // programs elsewhere, a sibling folder such as C:\App2 included, are left running.
+                    if (process.MainModule.FileName.StartsWith(Path.GetFullPath(installDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
                         // Asks the main window to close and waits up to 15 seconds before giving
                         // up with an error.
@@ -655,9 +697,9 @@ namespace Eltavik.InstallerHost
         private static void CopyServiceFiles(SetupRequest request, string installDirectory)
         {
             string serviceDirectory = ResolveServiceInstallDirectory(request);
-            // When no service folder can be determined, the extracted files are left where they
-            // are.
-            if (string.IsNullOrWhiteSpace(serviceDirectory))
+            // When no service folder can be determined, or it is the install folder itself, the
+            // extracted files are left where they are.
+            if (string.IsNullOrWhiteSpace(serviceDirectory) || string.Equals(Path.GetFullPath(serviceDirectory).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(installDirectory).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
