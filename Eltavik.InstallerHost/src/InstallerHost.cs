@@ -671,10 +671,10 @@ namespace Eltavik.InstallerHost
             }
 
             // sc.exe expects a space after "start=". This sets the service to manual start.
-            int startType = RunProcess("sc.exe", "config " + Quote(request.Config.serviceName) + " start= demand");
-            if (startType != 0)
+            int configExitCode = RunProcess("sc.exe", "config " + Quote(request.Config.serviceName) + " start= demand");
+            if (configExitCode != 0)
             {
-                throw new InvalidOperationException("The background service could not be configured. Exit code: " + startType + ".");
+                throw new InvalidOperationException("The background service could not be configured. Exit code: " + configExitCode + ".");
             }
             using (var controller = new ServiceController(request.Config.serviceName))
             {
