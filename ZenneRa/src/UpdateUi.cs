@@ -58,20 +58,18 @@ namespace ZenneRa
       // The percent column soaks up spare width and pushes the buttons right; the absolute columns
       // take the buttons' widths, so sizes must be set before this is called, with a 12-pixel gap
       // between them.
-      TableLayoutPanel row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, Padding = new Padding(0, 3, 0, 3), Margin = Padding.Empty,
+      return new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, Padding = new Padding(0, 3, 0, 3), Margin = Padding.Empty,
         ColumnStyles = { new ColumnStyle(SizeType.Percent, 100F), new ColumnStyle(SizeType.Absolute, secondary.Width), new ColumnStyle(SizeType.Absolute, 12F), new ColumnStyle(SizeType.Absolute, primary.Width) },
         RowStyles = { new RowStyle(SizeType.Percent, 100F) }, Controls = { { secondary, 1, 0 }, { primary, 3, 0 } } };
-      return row;
     }
 
     internal static TableLayoutPanel ActionRow(Button primary)
     {
       // Same right-aligned layout as the two-button row, with the single button's width fixed
       // before the call.
-      TableLayoutPanel row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Padding = new Padding(0, 3, 0, 3), Margin = Padding.Empty,
+      return new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Padding = new Padding(0, 3, 0, 3), Margin = Padding.Empty,
         ColumnStyles = { new ColumnStyle(SizeType.Percent, 100F), new ColumnStyle(SizeType.Absolute, primary.Width) },
         RowStyles = { new RowStyle(SizeType.Percent, 100F) }, Controls = { { primary, 1, 0 } } };
-      return row;
     }
 
     internal static Button SecondaryButton(string text)
